@@ -562,7 +562,7 @@ namespace ZENTAVIK.SELNELIX.PassageDrive
 			int ret = 0;
 
 			// In-place workspaces keep data in the original folder, which must not be deleted.
-			if (Env.WorkspaceLocation == WorkspaceLocationValues.Inplace)
+			if (Env.WorkspaceLocation == WorkspaceLocationType.NotSpecific)
 			{
 				return ret;
 			}
@@ -878,7 +878,7 @@ namespace ZENTAVIK.SELNELIX.PassageDrive
 				return PsgdErr.AbnormalCondition;
 			}
 
-			if (IsRedirectCache)
+			if (IsChangeBoxLocation)
 			{
 				// appDataをセット
 				err = UpdateAppData(user);
@@ -918,6 +918,7 @@ namespace ZENTAVIK.SELNELIX.PassageDrive
 									// an exception the transaction is aborted, so no half-applied
 									// rules remain.
 									datalessCtrl.TransactionCommit(transactionId);
+									IsRedirectCache = true;
 								}
 								catch (Exception ex)
 								{

@@ -2,7 +2,6 @@ using System;
 using System.Data;
 using System.Diagnostics;
 using System.Reflection;
-using Win32API;
 using Microsoft.Win32;
 using System.IO;
 using System.Threading.Tasks;

@@ -4,7 +4,6 @@ using System.Diagnostics;
 using System.Threading.Tasks;
 using System.IO;
 using System.Management;
-using ZENTAVIK.SELNELIX.Json;
 
 namespace ZENTAVIK.SELNELIX.PassageDrive
 {

@@ -11,7 +11,7 @@ namespace ZENTAVIK.SELNELIX.PassageDrive {
     /// <summary>
     /// MigrateSettingsDlg.xaml の相互作用ロジック
     /// </summary>
-    public partial class MigrateSettingsDlg : Window
+    public partial class MigrateSettingsDlg : Window, INotifyPropertyChanged
     {
         #region ICommand
 
@@ -53,7 +53,7 @@ namespace ZENTAVIK.SELNELIX.PassageDrive {
         {
             get
             {
-                if (App.Lang == App.Languages.JP) { return this.JP_ButtonTitle_OK; }
+                if (App.Lang == PassageDrive.Language.Japanese) { return this.JP_ButtonTitle_OK; }
                 return this.ENG_ButtonTitle_OK;
             }
         }
@@ -65,7 +65,7 @@ namespace ZENTAVIK.SELNELIX.PassageDrive {
         {
             get
             {
-                if (App.Lang == App.Languages.JP) { return this.JP_ButtonTitle_Cancel; }
+                if (App.Lang == PassageDrive.Language.Japanese) { return this.JP_ButtonTitle_Cancel; }
                 return this.ENG_ButtonTitle_Cancel;
             }
         }
@@ -75,7 +75,7 @@ namespace ZENTAVIK.SELNELIX.PassageDrive {
         {
             get
             {
-                if (App.Lang == App.Languages.JP) { return this.JP_WindowDescription; }
+                if (App.Lang == PassageDrive.Language.Japanese) { return this.JP_WindowDescription; }
                 return this.ENG_WindowDescription;
             }
         }
@@ -87,7 +87,7 @@ namespace ZENTAVIK.SELNELIX.PassageDrive {
         {
             get
             {
-                if (App.Lang == App.Languages.JP) { return this.JP_ITitle_MigrateError; }
+                if (App.Lang == PassageDrive.Language.Japanese) { return this.JP_ITitle_MigrateError; }
                 return this.ENG_ITitle_MigrateError;
             }
         }
@@ -132,7 +132,7 @@ namespace ZENTAVIK.SELNELIX.PassageDrive {
         {
             get
             {
-                if (App.Lang == App.Languages.JP) { return this.JP_ITitle_OverWrite; }
+                if (App.Lang == PassageDrive.Language.Japanese) { return this.JP_ITitle_OverWrite; }
                 return this.ENG_ITitle_OverWrite;
             }
         }
@@ -175,7 +175,7 @@ namespace ZENTAVIK.SELNELIX.PassageDrive {
         {
             get
             {
-                if (App.Lang == App.Languages.JP) { return this.JP_ITitle_Completion; }
+                if (App.Lang == PassageDrive.Language.Japanese) { return this.JP_ITitle_Completion; }
                 return this.ENG_ITitle_Completion;
             }
         }
@@ -218,7 +218,7 @@ namespace ZENTAVIK.SELNELIX.PassageDrive {
         {
             get
             {
-                if (App.Lang == App.Languages.JP)
+                if (App.Lang == PassageDrive.Language.Japanese)
                     return this.JP_MSG_RequiredAllSetting;
                 else
                     return this.ENG_MSG_RequiredAllSetting;
@@ -404,7 +404,7 @@ namespace ZENTAVIK.SELNELIX.PassageDrive {
             {
                 // Both branches build the same items with the same Values and differ only in
                 // display text. Callers can rely on the numbers whatever the language.
-                if (App.Lang == App.Languages.JP)
+                if (App.Lang == PassageDrive.Language.Japanese)
                 {
                     ChoiceMigrateError choiceerrormigrate0 = new ChoiceMigrateError(this.JP_IValue_MigrateError0, 0);
                     this.List_MigrateError.Add(choiceerrormigrate0);

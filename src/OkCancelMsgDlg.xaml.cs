@@ -10,7 +10,7 @@ namespace ZENTAVIK.SELNELIX.PassageDrive {
     /// <summary>
     /// OKCancelMsgDlg.xaml の相互作用ロジック
     /// </summary>
-    public partial class OKCancelMsgDlg : Window
+    public partial class OKCancelMsgDlg : Window, INotifyPropertyChanged
     {
         #region ICommand
 
@@ -39,7 +39,7 @@ namespace ZENTAVIK.SELNELIX.PassageDrive {
         {
             get
             {
-                if (App.Lang == App.Languages.JP) { return this.JP_ButtonTitle_OK; }
+                if (App.Lang == PassageDrive.Language.Japanese) { return this.JP_ButtonTitle_OK; }
                 return this.ENG_ButtonTitle_OK;
             }
         }
@@ -51,7 +51,7 @@ namespace ZENTAVIK.SELNELIX.PassageDrive {
         {
             get
             {
-                if (App.Lang == App.Languages.JP) { return this.JP_ButtonTitle_Cancel; }
+                if (App.Lang == PassageDrive.Language.Japanese) { return this.JP_ButtonTitle_Cancel; }
                 return this.ENG_ButtonTitle_Cancel;
             }
         }
@@ -79,7 +79,7 @@ namespace ZENTAVIK.SELNELIX.PassageDrive {
             try
             {
                 this.WindowTitle = _title;
-                if (App.Lang == App.Languages.JP)
+                if (App.Lang == PassageDrive.Language.Japanese)
                 {
                     // The description is chosen once at construction. A later change of App.Lang
                     // does not update it.

@@ -3,7 +3,6 @@ using System.Data;
 using System.Windows;
 using Microsoft.Win32;
 
-using ZENTAVIK.SELNELIX.Json;
 
 namespace ZENTAVIK.SELNELIX.PassageDrive
 {

@@ -1,5 +1,4 @@
 using System;
-using ZENTAVIK.SELNELIX.Win.SystemConfig;
 
 namespace ZENTAVIK.SELNELIX.PassageDrive
 {

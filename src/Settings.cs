@@ -1558,6 +1558,7 @@ namespace ZENTAVIK.SELNELIX.PassageDrive
             }
             
             // 設定ファイルの読み込み
+            if( result == 0)
             try
             {
                 // セクション

@@ -360,6 +360,8 @@ namespace ZENTAVIK.SELNELIX.PassageDrive
                 try
                 {
                     // メモリマップドファイルを作る(ファイルはあるよ前提)
+                    // Mono maps the backslashes of a full path; its mapped files do not.
+                    lpFileName = Path.GetFullPath(lpFileName);
                     var memFile = MemoryMappedFile.CreateFromFile(lpFileName, FileMode.Open);
                     try
                     {
@@ -494,6 +496,7 @@ namespace ZENTAVIK.SELNELIX.PassageDrive
                 }
                 else
                 {
+                    try { lpFileName = Path.GetFullPath(lpFileName); } catch (Exception) { return false; }
                     if (lpKeyName == null || lpString == null)
                     {
                         if (File.Exists(lpFileName) == false)

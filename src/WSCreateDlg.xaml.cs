@@ -52,37 +52,37 @@ namespace ZENTAVIK.SELNELIX.PassageDrive
         private string _ITEM_FolderName = "";
         public string ButtonTitle_OK
         {
-            get { if (App.Lang == App.Language.Japanese) return JP_ButtonTitle_OK; else return ENG_ButtonTitle_OK; }
+            get { if (App.Lang == PassageDrive.Language.Japanese) return JP_ButtonTitle_OK; else return ENG_ButtonTitle_OK; }
         }
         public string ButtonTitle_Cancel
         {
-            get { if (App.Lang == App.Language.Japanese) return JP_ButtonTitle_Cancel; else return ENG_ButtonTitle_Cancel; }
+            get { if (App.Lang == PassageDrive.Language.Japanese) return JP_ButtonTitle_Cancel; else return ENG_ButtonTitle_Cancel; }
         }
-        public string WindowDescription { get { if (App.Lang == App.Language.Japanese) return JP_WindowDescription; else return ENG_WindowDescription; } }
+        public string WindowDescription { get { if (App.Lang == PassageDrive.Language.Japanese) return JP_WindowDescription; else return ENG_WindowDescription; } }
         public string ITEM_Title_DisplayName
         {
-            get { if (App.Lang == App.Language.Japanese) return JP_ITEM_Title_DisplayName; else return ENG_ITEM_Title_DisplayName; }
+            get { if (App.Lang == PassageDrive.Language.Japanese) return JP_ITEM_Title_DisplayName; else return ENG_ITEM_Title_DisplayName; }
         }
         public string ITEM_Title_Description
         {
-            get { if (App.Lang == App.Language.Japanese) return JP_ITEM_Title_Description; else return ENG_ITEM_Title_Description; }
+            get { if (App.Lang == PassageDrive.Language.Japanese) return JP_ITEM_Title_Description; else return ENG_ITEM_Title_Description; }
         }
         public string ITEM_Title_FolderName
         {
-            get { if (App.Lang == App.Language.Japanese) return JP_ITEM_Title_FolderName; else return ENG_ITEM_Title_FolderName; }
+            get { if (App.Lang == PassageDrive.Language.Japanese) return JP_ITEM_Title_FolderName; else return ENG_ITEM_Title_FolderName; }
         }
 
         public string MSG_WARNING_EmptyParameters
         {
-            get { if (App.Lang == App.Language.Japanese) return JP_MSG_WARNING_EmptyParameters; else return ENG_MSG_WARNING_EmptyParameters; }
+            get { if (App.Lang == PassageDrive.Language.Japanese) return JP_MSG_WARNING_EmptyParameters; else return ENG_MSG_WARNING_EmptyParameters; }
         }
         public string MSG_WARNING_ExistDisplayName
         {
-            get { if (App.Lang == App.Language.Japanese) return JP_MSG_WARNING_ExistDisplayName; else return ENG_MSG_WARNING_ExistDisplayName; }
+            get { if (App.Lang == PassageDrive.Language.Japanese) return JP_MSG_WARNING_ExistDisplayName; else return ENG_MSG_WARNING_ExistDisplayName; }
         }
         public string MSG_WARNING_ExistFolder
         {
-            get { if (App.Lang == App.Language.Japanese) return JP_MSG_WARNING_ExistFolder; else return ENG_MSG_WARNING_ExistFolder; }
+            get { if (App.Lang == PassageDrive.Language.Japanese) return JP_MSG_WARNING_ExistFolder; else return ENG_MSG_WARNING_ExistFolder; }
         }
         public string ITEM_DisplayName { get { return _ITEM_DisplayName; } set { _ITEM_DisplayName = value; NotifyPropertyChanged("ITEM_DisplayName"); } }
         public string ITEM_Description { get { return _ITEM_Description; } set { _ITEM_Description = value; NotifyPropertyChanged("ITEM_Description"); } }

@@ -2,7 +2,6 @@ using Microsoft.Win32;
 using System;
 using System.Data;
 
-using ZENTAVIK.SELNELIX.Json;
 
 namespace ZENTAVIK.SELNELIX.PassageDrive
 {

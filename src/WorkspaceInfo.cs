@@ -117,7 +117,7 @@ namespace ZENTAVIK.SELNELIX.PassageDrive
                                 File.Copy(src.ExpandPath, v.Value.To.ExpandPathWithoutBackslash + "\\" + fileName, true);
                             }
                             Win32API.FileAttributes attr = Win32API.GetFileAttributes(v.Value.To.ExpandPathWithoutBackslash);
-                            attr |= Win32API.FileAttributes.Readonly;
+                            attr |= Win32API.FileAttributes.ReadOnly;
                             Win32API.SetFileAttributes(v.Value.To.ExpandPathWithoutBackslash, attr);
                         }
                         catch (Exception e)

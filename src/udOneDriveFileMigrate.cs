@@ -91,9 +91,9 @@ namespace ZENTAVIK.SELNELIX.PassageDrive
             // Any workspace type not listed falls back to OneDrive.
             switch (App.WorkspaceType)
             {
-                case Configuration.WorkspaceType.OneDrive: RemoteStorageApp = new OneDriveApp(); break;
-                case Configuration.WorkspaceType.Workfolders: RemoteStorageApp = new WorkfolderApp(); break;
-                case Configuration.WorkspaceType.BoxDrive: RemoteStorageApp = new BoxDriveApp(); break;
+                case WorkspaceType.OneDrive: RemoteStorageApp = new OneDriveApp(); break;
+                case WorkspaceType.Workfolder: RemoteStorageApp = new WorkfolderApp(); break;
+                case WorkspaceType.BoxDrive: RemoteStorageApp = new BoxDriveApp(); break;
                 default: RemoteStorageApp = new OneDriveApp(); break;
             }
         }
@@ -246,7 +246,7 @@ namespace ZENTAVIK.SELNELIX.PassageDrive
                                     if (!Directory.Exists(dstFile))
                                     {
                                         string strMessage = "";
-                                        if (App.Lang == PSGDUserdataMain.Lang.JP)
+                                        if (App.Lang == Language.Japanese)
                                             strMessage = $"フォルダーを作成できません。";
                                         else
                                             strMessage = $"Can't create folder.";
@@ -294,7 +294,7 @@ namespace ZENTAVIK.SELNELIX.PassageDrive
                                             // one 10-second wait before free space is checked
                                             // again. No loop follows, so space that hasn't
                                             // appeared by then is reported as out of disk space.
-                                            if (App.WorkspaceLocation == 1)
+                                            if (Env.WorkspaceLocation == WorkspaceLocationType.RamDisk)
                                             {
                                                 // 残りが、ファイルサイズ以下の場合は、サービスが成長するまで待つ
                                                 DriveInfo drvinfo = new DriveInfo(_ramdrv);
@@ -331,7 +331,7 @@ namespace ZENTAVIK.SELNELIX.PassageDrive
                                                                 if (!File.Exists(dstFile))
                                                                 {
                                                                     string strMessage = "";
-                                                                    if (App.Lang == PSGDUserdataMain.Lang.JP)
+                                                                    if (App.Lang == Language.Japanese)
                                                                         strMessage = $"ファイルをコピーできません。";
                                                                     else
                                                                         strMessage = $"Can't copy file.";
@@ -363,7 +363,7 @@ namespace ZENTAVIK.SELNELIX.PassageDrive
                                                             if (!File.Exists(dstFile))
                                                             {
                                                                 string strMessage = "";
-                                                                if (App.Lang == PSGDUserdataMain.Lang.JP)
+                                                                if (App.Lang == Language.Japanese)
                                                                     strMessage = $"ファイルを上書きできません。";
                                                                 else
                                                                     strMessage = $"Can't overwite file.";
@@ -398,7 +398,7 @@ namespace ZENTAVIK.SELNELIX.PassageDrive
                                                             if (!File.Exists(dstFile))
                                                             {
                                                                 string strMessage = "";
-                                                                if (App.Lang == PSGDUserdataMain.Lang.JP)
+                                                                if (App.Lang == Language.Japanese)
                                                                     strMessage = $"ファイルをコピーできません。";
                                                                 else
                                                                     strMessage = $"Can't copy file.";
@@ -429,7 +429,7 @@ namespace ZENTAVIK.SELNELIX.PassageDrive
                                             else
                                             {
                                                 string strMessage = "";
-                                                if (App.Lang == PSGDUserdataMain.Lang.JP)
+                                                if (App.Lang == Language.Japanese)
                                                     strMessage = $"ディスク容量が不足しています。";
                                                 else
                                                     strMessage = $"Out of disk space.";
@@ -442,7 +442,7 @@ namespace ZENTAVIK.SELNELIX.PassageDrive
                                         else
                                         {
                                             string strMessage = "";
-                                            if (App.Lang == PSGDUserdataMain.Lang.JP)
+                                            if (App.Lang == Language.Japanese)
                                                 strMessage = $"ディスク容量が不足しています。";
                                             else
                                                 strMessage = $"Out of disk space.";
