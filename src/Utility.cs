@@ -834,6 +834,8 @@ namespace ZENTAVIK.SELNELIX.PassageDrive
                     // no old bytes or zero padding remain.
                     int str_length = 3 + Encoding.UTF8.GetByteCount(_buffer.ToString().TrimEnd('\0', '\r', '\n', '\t'));
 
+                    // Mono checks the capacity against the old file before truncating it.
+                    File.Delete(lpFileName);
                     var memFile = MemoryMappedFile.CreateFromFile(lpFileName, FileMode.Create, null, str_length);
                     try
                     {
