@@ -576,7 +576,7 @@ namespace ZENTAVIK.SELNELIX.PassageDrive
 				try
 				{
 					// 壊れたWorkspaceXMLファイルをリネームして、フォルダに触った時にError出ないようにしておく、事故防止
-					var di = new DirectoryInfo(OriginalUserFolder.PathWithoutBackslash);
+					var di = new DirectoryInfo(OriginalUserFolder.ExpandPathWithoutBackslash);
 					// Corrupt workspace XML files get a GUID suffix before deletion so touching
 					// the folder raises no errors.
 					foreach (var file in di.GetFiles("workspace-*.xml"))
@@ -595,7 +595,7 @@ namespace ZENTAVIK.SELNELIX.PassageDrive
 					}
 					
 					// Root is true, so only the contents are removed and the folder itself stays.
-					ret = DeleteDirTree(OriginalUserFolder.PathWithoutBackslash, true);
+					ret = DeleteDirTree(OriginalUserFolder.ExpandPathWithoutBackslash, true);
 				}
 				catch (Exception ex)
 				{

@@ -102,7 +102,7 @@ namespace ZENTAVIK.SELNELIX.PassageDrive
                 // The target is "[SettingsDir]\[Cid].dat" plus a sibling "[Cid].dat.previous".
                 // Both must be gone for Reset to report Success.
                 XFile file = new XFile(this.SettingsDir.ExpandPathWithoutBackslash + '\\' + this.Cid + ".dat");
-                XFile fileprev = new XFile(String.Format("{0}.previous", file));
+                XFile fileprev = new XFile(String.Format("{0}.previous", file.ExpandPath));
                 // Makes up to three attempts. A failed delete leaves PropertyFileDelete, but a
                 // later pass that finds both files gone resets the result to Success.
                 for (int i = 0; i < 3; i++)

@@ -25,7 +25,9 @@ namespace ZENTAVIK.SELNELIX.PassageDrive.Tests
             foreach (var v in new[] { "ProgramData", "APPDATA", "LOCALAPPDATA", "USERPROFILE", "SystemRoot" })
             {
                 Directory.CreateDirectory(Path.Combine(Dir, v));
+                // Windows' variables ignore case; the code writes %userprofile% too.
                 Environment.SetEnvironmentVariable(v, Path.Combine(Dir, v));
+                Environment.SetEnvironmentVariable(v.ToLower(), Path.Combine(Dir, v));
             }
             Directory.CreateDirectory(Path.Combine(DataDir, "UserData"));
             Chmod(Dir);
