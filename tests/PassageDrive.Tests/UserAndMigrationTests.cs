@@ -254,7 +254,7 @@ namespace ZENTAVIK.SELNELIX.PassageDrive.Tests
                 Assert.Equal(0, new udOneDriveFileMigrate(user).Execute(0, "/", errors, 0, 0));
                 // Stopping on error ends each folder at its first failure.
                 Assert.Equal("ディスク容量が不足しています。", ((PSGDUserdataMain.MigrateErrorItem)errors[0]).Reason);
-                Assert.Equal(new[] { "a.txt", "p.jpg" }, errors.Cast<PSGDUserdataMain.MigrateErrorItem>().Select(e => Path.GetFileName(e.FullName)));
+                Assert.Equal(new[] { "a.txt", "p.jpg" }, errors.Cast<PSGDUserdataMain.MigrateErrorItem>().Select(e => Path.GetFileName(e.FullName)).OrderBy(n => n));
             }
             finally
             {
