@@ -1,8 +1,10 @@
 // Stand-in for the redirect filter driver's control library (FWPFramework), a Windows driver
 // that cannot run here. It keeps the redirect rules each application commits so that they can be
-// read back; rules set in a transaction that is aborted, or never committed, are dropped.
+// read back; rules set in a transaction that is aborted, or never committed, are dropped. It
+// refuses a rule whose paths are not absolute.
 using System;
 using System.Collections.Generic;
+using System.IO;
 using FWPFramework.Interface;
 
 namespace FWPFramework.Interface
@@ -88,6 +90,10 @@ namespace FWPFramework.InterProcess
             public void SetUserProfileRedirect(List<RedirectSettingData> settings, uint priority)
             {
                 if (_pending == null) throw new InvalidOperationException("No transaction.");
+                if (settings.Exists(s => !Path.IsPathRooted(s.SourcePath) || !Path.IsPathRooted(s.DestinationPath)))
+                {
+                    throw new ArgumentException("A redirect needs absolute paths.");
+                }
                 _pending.AddRange(settings);
             }
 

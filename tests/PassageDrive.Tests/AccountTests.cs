@@ -315,6 +315,21 @@ namespace ZENTAVIK.SELNELIX.PassageDrive.Tests
         }
 
         [Fact]
+        public void BoxDriveAccount_RefusedRedirectIsAborted()
+        {
+            SetUpBox(MakeDir("USERPROFILE", "box"));
+            Environment.SetEnvironmentVariable("LOCALAPPDATA", null);
+            var account = (BoxDriveAccount)new BoxDrive(true).Single();
+            UseEphemeralDrive();
+            var user = new UserInfo();
+            int before = FWPFControl.GetCommittedRedirects(10000).Count;
+            Assert.Equal(PsgdErr.Success, account.ChangeCustomBoxLocation(user));
+            Assert.Equal(PsgdErr.Success, account.ExecuteRedirectBoxCache(user));
+            Assert.Equal(before, FWPFControl.GetCommittedRedirects(10000).Count);
+            Assert.Null(account.GetRedirectPath());
+        }
+
+        [Fact]
         public void Workfolder_LoadsPartnershipSavesAndOperations()
         {
             SetConfig("WorkspaceType", (int)WorkspaceType.Workfolder);
