@@ -90,17 +90,8 @@ namespace ZENTAVIK.SELNELIX.PassageDrive
         }
         internal static int ConfigDWord(string name)
         {
-            try
-            {
-                using (var key = Registry.LocalMachine.OpenSubKey(PRODUCT_KEY))
-                {
-                    return (key == null) ? 0 : Convert.ToInt32(key.GetValue(name, 0));
-                }
-            }
-            catch (Exception)
-            {
-                return 0;
-            }
+            int value;
+            return int.TryParse(Config(name, null), out value) ? value : 0;
         }
         private static string GetString(RegistryKey hive, string subKey, string name, string defaultValue)
         {
