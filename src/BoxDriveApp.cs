@@ -50,8 +50,6 @@ namespace ZENTAVIK.SELNELIX.PassageDrive
             Log.Write(LogLevels.DeepDebug, LogTypes.Enter, 0, "", MethodBase.GetCurrentMethod().Name);
             try
             {
-                // Version starts at 0.0.0 and can never become null afterwards, so IsInstalled
-                // reports true even when Box's registry key is missing.
                 Version = new Version("0.0.0");
                 using (RegistryKey key = Registry.LocalMachine.OpenSubKey(@"Software\Box\Box\", false))
                 {
@@ -95,7 +93,7 @@ namespace ZENTAVIK.SELNELIX.PassageDrive
             bool installed = false;
             try
             {
-                if (Version != null)
+                if (Version != null && Version.CompareTo(new Version("0.0.0")) != 0)
                 {
                     installed = true;
                 }

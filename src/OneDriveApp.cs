@@ -85,8 +85,8 @@ namespace ZENTAVIK.SELNELIX.PassageDrive
         {
             dr["RecordDate"] = DateTime.Now;
             dr["Version"] = Version.ToString();
-            dr["CurrentVersionPath"] = CurrentVersionPath.ExpandPath;
-            dr["OneDriveTrigger"] = OneDriveTrigger.ExpandPath;
+            dr["CurrentVersionPath"] = CurrentVersionPath?.ExpandPath;
+            dr["OneDriveTrigger"] = OneDriveTrigger?.ExpandPath;
         }
 
         public override bool IsSupportEphemeralDrive()

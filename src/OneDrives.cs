@@ -90,9 +90,9 @@ namespace ZENTAVIK.SELNELIX.PassageDrive
                                                     acc.ConfiguredTenantId = ConfiguredTenantId;
                                                     acc.DisplayName = displayname;
                                                     acc.UserEmail = useremail;
+                                                    acc.OriginalUserFolder = new XDir(userfolder_o);
                                                     acc.UserFolder = new XDir(userfolder);
                                                     acc.NamespaceRootId = namespaceId;
-                                                    acc.OriginalUserFolder = new XDir(userfolder_o);
 
                                                     // If the current folder is gone, the original folder
                                                     // is used instead. Both timestamps below are Unix

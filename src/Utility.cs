@@ -381,11 +381,11 @@ namespace ZENTAVIK.SELNELIX.PassageDrive
                                 _buffer = srMemFile.ReadLine().Trim('\0', '\r', '\n', '\t');
                                 if (_buffer.Length > 0)
                                 {
-                                    // Section headers are looked at only until the wanted section
-                                    // is found. Key lines that come before it are ignored.
-                                    if (_result == false &&
-                                        System.Text.RegularExpressions.Regex.Match(_buffer, "^\\[" + ".+" + "\\]").Success == true)
+                                    // Key lines before the wanted section are ignored, and the
+                                    // next section header ends the search.
+                                    if (System.Text.RegularExpressions.Regex.Match(_buffer, "^\\[" + ".+" + "\\]").Success == true)
                                     {
+                                        if (_result == true) break;
                                         //セクション名ならば
                                         if (string.Compare(_buffer, "[" + lpAppName + "]", true) == 0)
                                         {
@@ -503,9 +503,10 @@ namespace ZENTAVIK.SELNELIX.PassageDrive
                         {
                             try
                             {
-                                // When there is nothing to delete and the file does not exist, an
-                                // empty file is created and the method reports success.
-                                File.CreateText(lpFileName).Close(); return true;
+                                // When there is nothing to delete and the file does not exist, a
+                                // file holding only the UTF-8 mark is created (an empty file cannot
+                                // be mapped) and the method reports success.
+                                new StreamWriter(lpFileName, false, Encoding.UTF8).Close(); return true;
                             }
                             catch (Exception ex)
                             {
@@ -563,9 +564,8 @@ namespace ZENTAVIK.SELNELIX.PassageDrive
                                 if ((isKeyAppName == true && lpKeyName == null) == false)   // lpKeyNameが一致しない以外は、AppName以下から保存
                                 {
                                     // Drops only the line whose text before '=' matches lpKeyName
-                                    // inside the matching section. Because this name is not
-                                    // trimmed, "Key = v" does not match "Key".
-                                    if ((isKeyAppName == true && string.Compare(strTmp.Split('=')[0], lpKeyName, true) == 0 && lpString == null) == false)   // 削除対象以外
+                                    // inside the matching section; the name is trimmed as Get does.
+                                    if ((isKeyAppName == true && string.Compare(strTmp.Split('=')[0].Trim('\0', '\r', '\n', '\t', ' '), lpKeyName, true) == 0 && lpString == null) == false)   // 削除対象以外
                                     {
                                         _buffer.AppendLine(buffer);
                                     }

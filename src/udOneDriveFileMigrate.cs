@@ -277,7 +277,10 @@ namespace ZENTAVIK.SELNELIX.PassageDrive
                                     {
                                         // エラー無視の指定がない場合は終了。
                                         if (_behaviorError == 0)
+                                        {
+                                            bErr = true;
                                             break;
+                                        }
                                     }
                                 }
                                 else
@@ -467,7 +470,10 @@ namespace ZENTAVIK.SELNELIX.PassageDrive
                                         {
                                             // エラー無視の指定がない場合は終了。
                                             if (_behaviorError == 0)
+                                            {
+                                                bErr = true;
                                                 break;
+                                            }
                                         }
                                     }
                                 }

@@ -1,8 +1,9 @@
 // Stand-in for the kernel32 file calls the library makes (FindFirstFileW and the rest), which
-// Mono on Linux does not have. It works over System.IO: ReadOnly and Directory come from the real
-// file system; the attribute bits Linux has no place for (Archive, System, Offline, Pinned,
-// Unpinned, ...) are kept per path for the life of the process. A file that has none kept reads
-// as Archive, as a new file does on Windows. Failures answer as kernel32 does.
+// Mono on Linux does not have. It works over System.IO: a file's ReadOnly and Directory come from
+// the real file system; a folder's ReadOnly (which on Windows still lets new files in, while Linux
+// would take away write permission) and the bits Linux has no place for (Archive, System,
+// Offline, Pinned, Unpinned, ...) are kept per path for the life of the process. A file that has
+// none kept reads as Archive, as a new file does on Windows. Failures answer as kernel32 does.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -55,7 +56,7 @@ namespace ZENTAVIK.SELNELIX.PassageDrive
             {
                 bool isDir = Directory.Exists(lpFileName);
                 if (!isDir && !File.Exists(lpFileName)) return INVALID_FILE_ATTRIBUTES;
-                var real = (FileAttributes)(int)File.GetAttributes(lpFileName) & FILE_SYSTEM_BITS;
+                var real = (FileAttributes)(int)File.GetAttributes(lpFileName) & (isDir ? FileAttributes.Directory : FILE_SYSTEM_BITS);
                 FileAttributes kept;
                 lock (_lock)
                 {
@@ -79,10 +80,10 @@ namespace ZENTAVIK.SELNELIX.PassageDrive
                 bool isDir = Directory.Exists(lpFileName);
                 if (!isDir && !File.Exists(lpFileName)) return false;
                 var real = (System.IO.FileAttributes)(int)(dwFileAttributes & FileAttributes.ReadOnly);
-                File.SetAttributes(lpFileName, isDir ? real | System.IO.FileAttributes.Directory : (real == 0 ? System.IO.FileAttributes.Normal : real));
+                if (!isDir) File.SetAttributes(lpFileName, real == 0 ? System.IO.FileAttributes.Normal : real);
                 lock (_lock)
                 {
-                    _kept[Key(lpFileName)] = dwFileAttributes & ~FILE_SYSTEM_BITS;
+                    _kept[Key(lpFileName)] = dwFileAttributes & ~(isDir ? FileAttributes.Directory : FILE_SYSTEM_BITS);
                 }
                 return true;
             }

@@ -87,14 +87,32 @@ namespace ZENTAVIK.SELNELIX.PassageDrive.Tests
             ds.ReadXml(Path.Combine(dataDir, "onedrives.xml"), XmlReadMode.ReadSchema);
             Assert.Equal("23.1.0.1", ds.Tables["OneDriveApp"].Rows[0]["Version"]);
             Assert.Equal("Org", ds.Tables["OneDrives"].Rows.Cast<DataRow>().Single()["DisplayName"]);
+
+            var moved = MakeDir("moved");
+            Registry.CurrentUser.OpenSubKey(OneDriveKey + @"\Accounts\business1", true).SetValue("UserFolder", moved);
+            var reloaded = (OneDriveAccount)new OneDrives(true).Single();
+            Assert.Equal(moved, reloaded.UserFolder.ExpandPathWithoutBackslash);
+            Assert.True(reloaded.IsChangedUserFolder);
         }
 
         [Fact]
-        public void OneDrives_WithoutAppHasNoAccounts()
+        public void OneDrivesAndBoxDrive_WithoutAppHaveNoAccounts()
         {
             var onedrives = new OneDrives(true);
             Assert.Equal(PsgdErr.SyncAppNotInstalled, onedrives.LastError);
             Assert.Empty(onedrives);
+
+            var dataDir = UserDataDir();
+            Assert.Equal(0, onedrives.Save());
+            var ds = new DataSet();
+            ds.ReadXml(Path.Combine(dataDir, "onedrives.xml"), XmlReadMode.ReadSchema);
+            Assert.Equal("0.0.0.0", ds.Tables["OneDriveApp"].Rows[0]["Version"]);
+            Assert.Empty(ds.Tables["OneDrives"].Rows);
+
+            SetConfig("WorkspaceType", (int)WorkspaceType.BoxDrive);
+            var box = new BoxDrive(true, new UserInfo());
+            Assert.Equal(PsgdErr.SyncAppNotInstalled, box.LastError);
+            Assert.Empty(box);
         }
 
         [Fact]

@@ -17,6 +17,7 @@ namespace ZENTAVIK.SELNELIX.PassageDrive.Tests
         {
             Assert.False(new OneDriveApp().AppInstalled);
             Assert.False(new WorkfolderApp().AppInstalled);
+            Assert.False(new BoxDriveApp().AppInstalled);
             using (var key = Registry.CurrentUser.CreateSubKey(@"Software\Microsoft\OneDrive"))
             {
                 key.SetValue("Version", "24.5.0.1");

@@ -86,6 +86,21 @@ namespace ZENTAVIK.SELNELIX.PassageDrive.Tests
         }
 
         [Fact]
+        public void UserInfo_OrdinaryAccountCreatesReadOnlyOnetimeFolders()
+        {
+            UserDataDir();
+            AsUser(() =>
+            {
+                RegisterShellFolders();
+                var user = new UserInfo();
+                Assert.Equal(PsgdErr.Success, user.CreateOnetimeEnv());
+                var desktop = user.OnetimeUserShellFolders[UserShellFolder.Desktop].ExpandPathWithoutBackslash;
+                Assert.NotEqual(0, (int)(Win32API.GetFileAttributes(desktop) & A.ReadOnly));
+                Assert.True(File.Exists(desktop + @"\desktop.ini"));
+            });
+        }
+
+        [Fact]
         public void WorkspaceInfo_CreatesReadOnlyTargets()
         {
             RegisterShellFolders();
@@ -251,10 +266,11 @@ namespace ZENTAVIK.SELNELIX.PassageDrive.Tests
 
                 errors.Clear();
                 App.Lang = Language.Japanese;
-                Assert.Equal(0, new udOneDriveFileMigrate(user).Execute(0, "/", errors, 0, 0));
-                // Stopping on error ends each folder at its first failure.
-                Assert.Equal("ディスク容量が不足しています。", ((PSGDUserdataMain.MigrateErrorItem)errors[0]).Reason);
-                Assert.Equal(new[] { "a.txt", "p.jpg" }, errors.Cast<PSGDUserdataMain.MigrateErrorItem>().Select(e => Path.GetFileName(e.FullName)).OrderBy(n => n));
+                Assert.Equal(3, new udOneDriveFileMigrate(user).Execute(0, "/", errors, 0, 0));
+                // Stopping on error ends the run at its first failure.
+                item = errors.Cast<PSGDUserdataMain.MigrateErrorItem>().Single();
+                Assert.Equal("ディスク容量が不足しています。", item.Reason);
+                Assert.EndsWith("p.jpg", item.FullName);
             }
             finally
             {

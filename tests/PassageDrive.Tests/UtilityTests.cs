@@ -43,6 +43,25 @@ namespace ZENTAVIK.SELNELIX.PassageDrive.Tests
         }
 
         [Fact]
+        public void PrivateProfileString_HandWrittenAndMissingFiles()
+        {
+            var ini = Path.Combine(Dir, "hand.ini");
+            File.WriteAllText(ini, "[Net]\r\nHost=h\r\n[Log]\r\nLevel = 3\r\n");
+            Assert.Equal("default", Read("Net", "Level", ini));
+            Assert.Equal(" 3", Read("Log", "Level", ini));
+            Assert.True(Utility.WritePrivateProfileString("Log", "Level", null, ini));
+            Assert.Equal("default", Read("Log", "Level", ini));
+
+            var missing = Path.Combine(Dir, "missing.ini");
+            Assert.True(Utility.WritePrivateProfileString("A", "k", null, missing));
+            var sb = new StringBuilder(1024);
+            Assert.True(Utility.GetPrivateProfileString("A", "k", "default", sb, (uint)sb.Capacity, missing));
+            Assert.Equal("default", sb.ToString());
+            Assert.True(Utility.WritePrivateProfileString("A", "k", "v", missing));
+            Assert.Equal("v", Read("A", "k", missing));
+        }
+
+        [Fact]
         public void RemoveReadonlyAttribute_ClearsBelowFolder()
         {
             var root = MakeDir("ro");
