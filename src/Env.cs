@@ -108,7 +108,7 @@ namespace ZENTAVIK.SELNELIX.PassageDrive
                 return defaultValue;
             }
         }
-        private static string AccountName(string account)
+        internal static string AccountName(string account)
         {
             return account.Substring(account.LastIndexOf('\\') + 1);
         }

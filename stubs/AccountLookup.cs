@@ -26,7 +26,7 @@ namespace ZENTAVIK.SELNELIX.PassageDrive
         public static string UserSid(WindowsIdentity identity)
         {
             if (identity.IsSystem) return "S-1-5-18";
-            string name = identity.Name.Substring(identity.Name.LastIndexOf('\\') + 1);
+            string name = Env.AccountName(identity.Name);
             long rid = -1;
             try
             {

@@ -38,12 +38,19 @@ namespace ZENTAVIK.SELNELIX.PassageDrive
 
         private static readonly IntPtr INVALID_HANDLE_VALUE = new IntPtr(-1);
         private const FileAttributes INVALID_FILE_ATTRIBUTES = (FileAttributes)(-1);
-        private const FileAttributes FILE_SYSTEM_BITS = FileAttributes.ReadOnly | FileAttributes.Directory;
 
         private static readonly object _lock = new object();
         private static readonly Dictionary<string, FileAttributes> _kept = new Dictionary<string, FileAttributes>(StringComparer.OrdinalIgnoreCase);
         private static readonly Dictionary<long, Queue<WIN32_FIND_DATAW>> _finds = new Dictionary<long, Queue<WIN32_FIND_DATAW>>();
         private static long _nextHandle = 1;
+
+        /// <summary>
+        /// The bits taken from the file system; a folder's ReadOnly is kept instead.
+        /// </summary>
+        private static FileAttributes FileSystemBits(bool isDir)
+        {
+            return isDir ? FileAttributes.Directory : FileAttributes.ReadOnly | FileAttributes.Directory;
+        }
 
         private static string Key(string path)
         {
@@ -56,7 +63,7 @@ namespace ZENTAVIK.SELNELIX.PassageDrive
             {
                 bool isDir = Directory.Exists(lpFileName);
                 if (!isDir && !File.Exists(lpFileName)) return INVALID_FILE_ATTRIBUTES;
-                var real = (FileAttributes)(int)File.GetAttributes(lpFileName) & (isDir ? FileAttributes.Directory : FILE_SYSTEM_BITS);
+                var real = (FileAttributes)(int)File.GetAttributes(lpFileName) & FileSystemBits(isDir);
                 FileAttributes kept;
                 lock (_lock)
                 {
@@ -83,7 +90,7 @@ namespace ZENTAVIK.SELNELIX.PassageDrive
                 if (!isDir) File.SetAttributes(lpFileName, real == 0 ? System.IO.FileAttributes.Normal : real);
                 lock (_lock)
                 {
-                    _kept[Key(lpFileName)] = dwFileAttributes & ~(isDir ? FileAttributes.Directory : FILE_SYSTEM_BITS);
+                    _kept[Key(lpFileName)] = dwFileAttributes & ~FileSystemBits(isDir);
                 }
                 return true;
             }
