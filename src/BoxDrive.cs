@@ -118,7 +118,7 @@ namespace ZENTAVIK.SELNELIX.PassageDrive
                         if (boxKey != null)
                         {
                             // All values stay empty strings when the preferences key is missing,
-                            // and an account is still added.
+                            // and then no account is added.
                             cid = boxKey.GetValue("login_name", string.Empty)?.ToString();
                             id = boxKey.GetValue("user_id", string.Empty)?.ToString();
                             tenantId = boxKey.GetValue("enterprise_id", string.Empty)?.ToString();
@@ -135,7 +135,7 @@ namespace ZENTAVIK.SELNELIX.PassageDrive
                         }
                     }
 
-                    if (userEmail == null)
+                    if (string.IsNullOrEmpty(userEmail))
                     {
                         LastError = PsgdErr.StorageAccountLoginNameEmpty;
                     }

@@ -496,6 +496,7 @@ namespace ZENTAVIK.SELNELIX.PassageDrive
 			catch (Exception ex)
 			{
 				Log.WriteException(ex.HResult, ex, "ChangeRemoteStoragePath");
+				err = PsgdErr.UserFolderCreateAndChange;
 			}
 
 			Log.Write(LogLevels.DeepDebug, LogTypes.Exit, (int)err, null, "ChangeRemoteStoragePath");
@@ -600,6 +601,7 @@ namespace ZENTAVIK.SELNELIX.PassageDrive
 				catch (Exception ex)
 				{
 					Log.WriteException(ex.HResult, ex, "DeleteUserFolder");
+					ret = 3;
 				}
 			}
 
@@ -636,9 +638,12 @@ namespace ZENTAVIK.SELNELIX.PassageDrive
 				// フォルダ内フォルダ削除
 				foreach (string subDirPath in Directory.GetDirectories(dirPath))
 				{
-					// Each subfolder's result overwrites res, so a failure in an earlier folder or
-					// in a file can be hidden by a later success.
-					res = DeleteDirTree(subDirPath, false);
+					// A later success does not hide an earlier failure.
+					int subRes = DeleteDirTree(subDirPath, false);
+					if (subRes != 0)
+					{
+						res = subRes;
+					}
 				}
 			}
 			catch (Exception ex)
@@ -923,12 +928,14 @@ namespace ZENTAVIK.SELNELIX.PassageDrive
 								catch (Exception ex)
 								{
 									Log.WriteException(ex.HResult, ex, "ExecuteRedirectBoxCache");
+									err = PsgdErr.SyncAppNotPrepare;
 									datalessCtrl?.TransactionAbort(transactionId);
 								}
 							}
 							catch (Exception ex)
 							{
 								Log.WriteException(ex.HResult, ex, "ExecuteRedirectBoxCache");
+								err = PsgdErr.SyncAppNotPrepare;
 							}
 
 							try

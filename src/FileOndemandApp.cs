@@ -136,11 +136,11 @@ namespace ZENTAVIK.SELNELIX.PassageDrive
             Log.Write(LogLevels.DeepDebug, LogTypes.Enter, 0, string.Format("attrib:{0:X}", attributes), "IsFileCacheExist");
             bool exist = false;
 
-            // Archive alone is enough to report a local copy. RecallOnDataAccess counts only when
-            // Virtual is clear.
+            // Archive alone is enough to report a local copy; otherwise the data is local when
+            // neither Virtual nor RecallOnDataAccess is set.
             if ((attributes & Win32API.FileAttributes.Archive) != 0 ||
                 ((attributes & Win32API.FileAttributes.Virtual) == 0 &&
-                (attributes & Win32API.FileAttributes.RecallOnDataAccess) != 0))
+                (attributes & Win32API.FileAttributes.RecallOnDataAccess) == 0))
             {
                 exist = true;
             }

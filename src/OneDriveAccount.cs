@@ -226,11 +226,10 @@ namespace ZENTAVIK.SELNELIX.PassageDrive
                                 {
                                     sline = sr.ReadLine();
                                     // Splits on the first '=' only, so values that contain '='
-                                    // stay intact. An empty line leaves splits empty, and reading
-                                    // splits[0] then throws, which ends up as
-                                    // UserFolderCreateAndChange.
+                                    // stay intact. An empty line leaves splits empty and is copied
+                                    // as it is.
                                     splits = sline.Split(new char[] { '=' }, 2, StringSplitOptions.RemoveEmptyEntries);
-                                    if (String.Compare("libraryScope", splits[0].Trim(), true) == 0)
+                                    if (splits.Length > 0 && String.Compare("libraryScope", splits[0].Trim(), true) == 0)
                                     {
                                         (int ret, List<string> values) = GetLibraryScopeValues(splits[1]);
                                         setvalues = values;
@@ -370,9 +369,8 @@ namespace ZENTAVIK.SELNELIX.PassageDrive
             if (ret == 0)
             {
                 XFile newfile = new XFile(CidIniFile.ExpandPath + ".psgdwork");
-                // Makes up to three attempts and stops once the backup file no longer exists.
-                // Nothing here deletes the backup, so when a backup is present all three passes
-                // run, and a copy failure leaves ret at 1.
+                // Makes up to three attempts and stops once the backup has been copied back or no
+                // longer exists; only a copy failure in every attempt leaves ret at 1.
                 for (int i = 0; i < 3; i++)
                 {
                     if (CidIniFileBackup.Exists)
@@ -380,6 +378,7 @@ namespace ZENTAVIK.SELNELIX.PassageDrive
                         try
                         {
                             File.Copy(CidIniFileBackup.ExpandPath, CidIniFile.ExpandPath, true);
+                            ret = 0;
                         }
                         catch (Exception e0)
                         {
@@ -456,7 +455,7 @@ namespace ZENTAVIK.SELNELIX.PassageDrive
                             Log.WriteException(e1.HResult, e1, "RestoreRemoteStoragePath");
                         }
                     }
-                    if(CidIniFileBackup.Exists == false)
+                    if(CidIniFileBackup.Exists == false || ret == 0)
                     {
                         ret = 0;
                         break;
@@ -504,12 +503,13 @@ namespace ZENTAVIK.SELNELIX.PassageDrive
                 }
 
                 // The result of the tree deletion is returned. An exception from enumerating the
-                // root leaves ret at 0.
+                // root returns 3.
                 ret = DeleteDirTree(this.OriginalUserFolder.PathWithoutBackslash);
             }
             catch (Exception e0)
             {
                 Log.WriteException(e0.HResult, e0, "DeleteUserFolder");
+                ret = 3;
             }
             Log.Write(LogLevels.DeepDebug, LogTypes.Exit, ret, "", "DeleteUserFolder");
 
@@ -544,9 +544,12 @@ namespace ZENTAVIK.SELNELIX.PassageDrive
 
                 foreach (string subdir in Directory.GetDirectories(dirPath))
                 {
-                    // Each subdirectory's result overwrites err, so an earlier file failure (1) is
-                    // lost if the last subdirectory succeeds.
-                    err = DeleteDirTree(subdir);
+                    // A later success does not hide an earlier failure.
+                    int subErr = DeleteDirTree(subdir);
+                    if (subErr != 0)
+                    {
+                        err = subErr;
+                    }
                 }
             }
             catch (Exception e0)

@@ -1136,10 +1136,14 @@ namespace ZENTAVIK.SELNELIX.PassageDrive
                             }
                             else if( string.Compare( item.Key, "ExplorerAccessRestriction", true) == 0)
                             {
-                                // This conversion has no local try. A non-numeric value throws to
-                                // the outer catch, which marks the whole load as failed and skips
-                                // the remaining sections' overrides.
-                                _initExplorerAccessRestriction = Convert.ToInt32( item.Value);
+                                try
+                                {
+                                    _initExplorerAccessRestriction = Convert.ToInt32( item.Value);
+                                }
+                                catch( Exception e)
+                                {
+                                    Log.WriteException( e.HResult, e);
+                                }
                             }
                             else if( string.Compare( item.Key, "OnetimeWorkspaceNotAvailable", true) == 0)
                             {

@@ -460,8 +460,12 @@ namespace ZENTAVIK.SELNELIX.PassageDrive
                 {
                     foreach(UserShellFolder usf in OnetimeUserShellFolders.Keys)
                     {
-                        // Assumes each onetime key also has a source entry with a From path; a
-                        // null From stops the copy loop with an error.
+                        // A folder with no source path (no registry value) has no desktop.ini
+                        // to copy and is skipped.
+                        if (MigrateUserShellFolders[usf].From == null)
+                        {
+                            continue;
+                        }
                         string srcPath = MigrateUserShellFolders[usf].From.ExpandPathWithoutBackslash + "\\desktop.ini";
                         string dstPath = OnetimeUserShellFolders[usf].ExpandPathWithoutBackslash + "\\desktop.ini";
                         if(File.Exists(srcPath))

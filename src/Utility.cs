@@ -362,11 +362,13 @@ namespace ZENTAVIK.SELNELIX.PassageDrive
                     // メモリマップドファイルを作る(ファイルはあるよ前提)
                     // Mono maps the backslashes of a full path; its mapped files do not.
                     lpFileName = Path.GetFullPath(lpFileName);
-                    var memFile = MemoryMappedFile.CreateFromFile(lpFileName, FileMode.Open);
+                    // Mapped for reading only, sharing the file, so a read-only file or one that
+                    // another reader holds open can be read.
+                    var memFile = MemoryMappedFile.CreateFromFile(new FileStream(lpFileName, FileMode.Open, FileAccess.Read, FileShare.ReadWrite), null, 0, MemoryMappedFileAccess.Read, null, HandleInheritability.None, false);
                     try
                     {
                         // ビューを作ってストリームリーダーを初期化する
-                        var memViewStream = memFile.CreateViewStream();
+                        var memViewStream = memFile.CreateViewStream(0, 0, MemoryMappedFileAccess.Read);
                         srMemFile = new StreamReader(memViewStream, Encoding.UTF8);
                         try
                         {

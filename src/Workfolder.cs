@@ -102,10 +102,9 @@ namespace ZENTAVIK.SELNELIX.PassageDrive
                             string stp = null;
                             try
                             {
-                                // A missing or non-integer GhostedPolicy makes the cast throw. The
-                                // empty catch then keeps the defaults, so any value not yet read
-                                // stays null.
-                                enab = (int)rkey.GetValue("GhostedPolicy") == 0x3;
+                                // A missing or non-integer GhostedPolicy leaves on-demand off; the
+                                // staging paths are read either way.
+                                enab = rkey.GetValue("GhostedPolicy") is int policy && policy == 0x3;
                                 sta = rkey.GetValue("StagingDownloadPath", string.Empty)?.ToString();
                                 stp = rkey.GetValue("StagingPath", string.Empty)?.ToString();
                             }

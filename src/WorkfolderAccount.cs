@@ -129,12 +129,13 @@ namespace ZENTAVIK.SELNELIX.PassageDrive
                     }
                 }
 
-                // An exception from the root enumeration is logged and the method returns 0.
+                // An exception from the root enumeration is logged and the method returns 3.
                 ret = DeleteDirTree(this.OriginalUserFolder.PathWithoutBackslash);
             }
             catch (Exception e0)
             {
                 Log.WriteException(e0.HResult, e0, "DeleteUserFolder");
+                ret = 3;
             }
             Log.Write(LogLevels.DeepDebug, LogTypes.Exit, ret, "", "DeleteUserFolder");
 
@@ -169,8 +170,12 @@ namespace ZENTAVIK.SELNELIX.PassageDrive
 
                 foreach (string subdir in Directory.GetDirectories(dirPath))
                 {
-                    // The last subdirectory's result overwrites any earlier err value.
-                    err = DeleteDirTree(subdir);
+                    // A later success does not hide an earlier failure.
+                    int subErr = DeleteDirTree(subdir);
+                    if (subErr != 0)
+                    {
+                        err = subErr;
+                    }
                 }
             }
             catch (Exception e0)

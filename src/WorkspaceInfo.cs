@@ -123,7 +123,7 @@ namespace ZENTAVIK.SELNELIX.PassageDrive
                         catch (Exception e)
                         {
                             Log.WriteException(e.HResult, e, MethodBase.GetCurrentMethod().Name);
-                            Log.Write(LogLevels.Debug, LogTypes.Error, (int)result, "Failed to create ShellFolder " + v.Value.To.ExpandPathWithoutBackslash + ". " + e.Message + " ", MethodBase.GetCurrentMethod().Name);
+                            Log.Write(LogLevels.Debug, LogTypes.Error, (int)result, "Failed to create ShellFolder " + v.Value.To?.ExpandPathWithoutBackslash + ". " + e.Message + " ", MethodBase.GetCurrentMethod().Name);
                         }
                     }
                 }

@@ -135,9 +135,7 @@ namespace ZENTAVIK.SELNELIX.PassageDrive
                 retval = 1 ;
                 result = defaultVal ;
             }
-            // This exit log uses LogTypes.Enter, so trace output shows two Enter lines for each
-            // call.
-            Log.Write(LogLevels.DeepDebug, LogTypes.Enter, retval, "", "GetDWord") ;
+            Log.Write(LogLevels.DeepDebug, LogTypes.Exit, retval, "", "GetDWord") ;
             return result ;
         }
 
@@ -160,7 +158,7 @@ namespace ZENTAVIK.SELNELIX.PassageDrive
                 retval = 1 ;
                 result = defaultVal ;
             }
-            Log.Write(LogLevels.DeepDebug, LogTypes.Enter, retval, "", "GetString") ;
+            Log.Write(LogLevels.DeepDebug, LogTypes.Exit, retval, "", "GetString") ;
             return result ;
         }
 

@@ -319,6 +319,10 @@ namespace ZENTAVIK.SELNELIX.PassageDrive.Tests
             Assert.Equal(PsgdErr.Success, account.ChangeRemoteStoragePath(user));
             Assert.Equal(drive + @"\S-1-5-18\box\", account.UserFolder.ExpandPath);
             Assert.True(account.IsChangedUserFolder);
+            var original = account.OriginalUserFolder;
+            account.OriginalUserFolder = null;
+            Assert.Equal(PsgdErr.UserFolderCreateAndChange, account.ChangeRemoteStoragePath(user));
+            account.OriginalUserFolder = original;
 
             Assert.Equal(0, account.RestoreRemoteStoragePath());
             Assert.Null(Registry.CurrentUser.OpenSubKey(@"Software\Box\Box\preferences").GetValue("sync_directory_path"));
@@ -342,7 +346,7 @@ namespace ZENTAVIK.SELNELIX.PassageDrive.Tests
             var user = new UserInfo();
             int before = FWPFControl.GetCommittedRedirects(10000).Count;
             Assert.Equal(PsgdErr.Success, account.ChangeCustomBoxLocation(user));
-            Assert.Equal(PsgdErr.Success, account.ExecuteRedirectBoxCache(user));
+            Assert.Equal(PsgdErr.SyncAppNotPrepare, account.ExecuteRedirectBoxCache(user));
             Assert.Equal(before, FWPFControl.GetCommittedRedirects(10000).Count);
             Assert.Null(account.GetRedirectPath());
         }

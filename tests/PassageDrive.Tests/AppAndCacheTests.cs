@@ -68,9 +68,9 @@ namespace ZENTAVIK.SELNELIX.PassageDrive.Tests
             Assert.Equal(RemoteStorageFileCacheViewStatus.LocalFile, app.ConvertAttributesToViewStatus(A.Pinned | A.Unpinned));
 
             Assert.True(app.IsFileCacheExist(A.Archive));
-            Assert.True(app.IsFileCacheExist(A.RecallOnDataAccess));
+            Assert.False(app.IsFileCacheExist(A.RecallOnDataAccess));
             Assert.False(app.IsFileCacheExist(A.RecallOnDataAccess | A.Virtual));
-            Assert.False(app.IsFileCacheExist(0));
+            Assert.True(app.IsFileCacheExist(0));
         }
 
         [Fact]

@@ -79,7 +79,7 @@ namespace ZENTAVIK.SELNELIX.PassageDrive.Tests
         }
 
         [Fact]
-        public void Load_FailsWholeFileOnDuplicateKeyOrUnparsableRestriction()
+        public void Load_FailsWholeFileOnDuplicateKeyNotOnUnparsableRestriction()
         {
             WriteSettings("[System]\nLogLevel=Debug\n[Plate]\nShow=0\nShow=1\n");
             Assert.False(Settings.InitStatus);
@@ -87,9 +87,11 @@ namespace ZENTAVIK.SELNELIX.PassageDrive.Tests
             Assert.Equal(LogLevels.Normal, Settings.SystemLogLevel);
             Assert.True(Settings.PlateShow);
 
-            WriteSettings("[Init]\nExplorerAccessRestriction=yes\n[Plate]\nShow=0\n");
-            Assert.False(Settings.InitStatus);
-            Assert.True(Settings.PlateShow);
+            // An unparsable restriction keeps its default; the keys after it still apply.
+            WriteSettings("[Init]\nExplorerAccessRestriction=yes\nWorkspaceMaxCreate=7\n[Plate]\nShow=0\n");
+            Assert.True(Settings.InitStatus);
+            Assert.Equal(7, Settings.InitWorkspaceMaxCreate);
+            Assert.False(Settings.PlateShow);
         }
 
         [Fact]

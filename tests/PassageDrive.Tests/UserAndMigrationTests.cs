@@ -92,6 +92,8 @@ namespace ZENTAVIK.SELNELIX.PassageDrive.Tests
             AsUser(() =>
             {
                 RegisterShellFolders();
+                // A folder with no registry value is skipped; the others still get desktop.ini.
+                Registry.CurrentUser.OpenSubKey(@"Software\Microsoft\Windows\CurrentVersion\Explorer\Shell Folders", true).DeleteValue("Personal");
                 var user = new UserInfo();
                 Assert.Equal(PsgdErr.Success, user.CreateOnetimeEnv());
                 var desktop = user.OnetimeUserShellFolders[UserShellFolder.Desktop].ExpandPathWithoutBackslash;

@@ -59,6 +59,9 @@ namespace ZENTAVIK.SELNELIX.PassageDrive.Tests
             Assert.Equal("default", sb.ToString());
             Assert.True(Utility.WritePrivateProfileString("A", "k", "v", missing));
             Assert.Equal("v", Read("A", "k", missing));
+
+            // A file the reader may not write (root's, read by an ordinary account) is still read.
+            AsUser(() => Assert.Equal("h", Read("Net", "Host", ini)));
         }
 
         [Fact]
