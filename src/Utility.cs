@@ -354,6 +354,7 @@ namespace ZENTAVIK.SELNELIX.PassageDrive
             lpReturnedString.Clear();
 
             StreamReader srMemFile = null;
+            FileStream fileStream = null;
             // ファイルが存在するかチェック
             if (File.Exists(lpFileName) == true)
             {
@@ -364,7 +365,8 @@ namespace ZENTAVIK.SELNELIX.PassageDrive
                     lpFileName = Path.GetFullPath(lpFileName);
                     // Mapped for reading only, sharing the file, so a read-only file or one that
                     // another reader holds open can be read.
-                    var memFile = MemoryMappedFile.CreateFromFile(new FileStream(lpFileName, FileMode.Open, FileAccess.Read, FileShare.ReadWrite), null, 0, MemoryMappedFileAccess.Read, null, HandleInheritability.None, false);
+                    fileStream = new FileStream(lpFileName, FileMode.Open, FileAccess.Read, FileShare.ReadWrite);
+                    var memFile = MemoryMappedFile.CreateFromFile(fileStream, null, 0, MemoryMappedFileAccess.Read, null, HandleInheritability.None, false);
                     try
                     {
                         // ビューを作ってストリームリーダーを初期化する
@@ -463,6 +465,8 @@ namespace ZENTAVIK.SELNELIX.PassageDrive
                 {
                     Log.WriteException(ex.HResult, ex);
                     result = false;
+                    // A file that cannot be mapped (an empty one) is closed here.
+                    fileStream?.Dispose();
                 }
             }
             else
