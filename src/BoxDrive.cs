@@ -337,7 +337,7 @@ namespace ZENTAVIK.SELNELIX.PassageDrive
                 if (iRet == PsgdErr.Success)
                 {
                     string syncPath = string.Empty;
-                    int sleepSec = 2000;
+                    int sleepMilliseconds = 2000;
 
                     // Polls the registry up to 60 times at 2000 ms, so this waits at most about
                     // 120 seconds for the client to publish its sync folder.
@@ -368,7 +368,7 @@ namespace ZENTAVIK.SELNELIX.PassageDrive
                         // Cleared before each wait, so if all retries run out syncPath is null and
                         // the result becomes SyncAppPathChange.
                         syncPath = null;
-                        System.Threading.Thread.Sleep(sleepSec);
+                        System.Threading.Thread.Sleep(sleepMilliseconds);
                     }
 
                     if (iRet == PsgdErr.Success)

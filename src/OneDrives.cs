@@ -36,8 +36,8 @@ namespace ZENTAVIK.SELNELIX.PassageDrive
                 {
                     LastError = PsgdErr.SyncAppNotInstalled;
                 }else{
-                    var id_p = @"Software\Microsoft\OneDrive\Accounts";
-                    using (var subKey = Microsoft.Win32.Registry.CurrentUser.OpenSubKey(id_p, false))
+                    var accountsKeyPath = @"Software\Microsoft\OneDrive\Accounts";
+                    using (var subKey = Microsoft.Win32.Registry.CurrentUser.OpenSubKey(accountsKeyPath, false))
                     {
                         if (subKey != null)
                         {
@@ -51,24 +51,24 @@ namespace ZENTAVIK.SELNELIX.PassageDrive
                                         // The key is opened writable because OriginalUserFolder
                                         // may be written back below. A failure on one account is
                                         // logged and the loop moves to the next account.
-                                        using (var cusot_p = subKey.OpenSubKey(keyname, true))
+                                        using (var accountKey = subKey.OpenSubKey(keyname, true))
                                         {
-                                            if (cusot_p != null)
+                                            if (accountKey != null)
                                             {
-                                                var Cid = (string)cusot_p.GetValue("cid", null);
+                                                var Cid = (string)accountKey.GetValue("cid", null);
 
                                                 // The cast throws if Business is stored as something
                                                 // other than a DWORD. That account is then skipped
                                                 // by the catch.
-                                                var business = (Int32)cusot_p.GetValue("Business", 0);
+                                                var business = (Int32)accountKey.GetValue("Business", 0);
 
-                                                var ConfiguredTenantId = (string)cusot_p.GetValue("ConfiguredTenantId", null);
+                                                var ConfiguredTenantId = (string)accountKey.GetValue("ConfiguredTenantId", null);
 
-                                                var displayname  = (string)cusot_p.GetValue("DisplayName", null);
-                                                var useremail    = (string)cusot_p.GetValue("UserEmail", null);
-                                                var userfolder   = (string)cusot_p.GetValue("UserFolder", null);
-                                                var namespaceId  = (string)cusot_p.GetValue("NamespaceRootId", null);
-                                                var userfolder_o = (string)cusot_p.GetValue("OriginalUserFolder", null);
+                                                var displayname  = (string)accountKey.GetValue("DisplayName", null);
+                                                var useremail    = (string)accountKey.GetValue("UserEmail", null);
+                                                var userfolder   = (string)accountKey.GetValue("UserFolder", null);
+                                                var namespaceId  = (string)accountKey.GetValue("NamespaceRootId", null);
+                                                var userfolder_o = (string)accountKey.GetValue("OriginalUserFolder", null);
 
                                                 // The first time an account is seen, its current
                                                 // folder is saved as the original. Later runs still
@@ -76,7 +76,7 @@ namespace ZENTAVIK.SELNELIX.PassageDrive
                                                 if ((userfolder_o == null) || (userfolder_o.Length <= 0))
                                                 {
                                                     userfolder_o = userfolder;
-                                                    if(userfolder != null) { cusot_p.SetValue("OriginalUserFolder", userfolder, Microsoft.Win32.RegistryValueKind.String); }
+                                                    if(userfolder != null) { accountKey.SetValue("OriginalUserFolder", userfolder, Microsoft.Win32.RegistryValueKind.String); }
                                                 }
 
                                                 var acc = new OneDriveAccount();

@@ -170,19 +170,19 @@ namespace ZENTAVIK.SELNELIX.PassageDrive
                     if ((paths != null) && (paths.Length > 0))
                     {
                         int isws = 0;
-                        foreach (string s1 in paths)
+                        foreach (string path in paths)
                         {
                             // The comparison is against the full path and ignores case, so
                             // exclusionFile must be a full path to match.
-                            if (string.Compare(s1, exclusionFile, true) != 0)
+                            if (string.Compare(path, exclusionFile, true) != 0)
                             {
                                 //- ワークスペースファイル?
-                                isws = IsWorkspaceFile(s1);
+                                isws = IsWorkspaceFile(path);
                                 if (isws == 1)
                                 {
                                     // Each ReadXml merges into the same ds, so rows from all
                                     // matching files build up in one Workspaces table.
-                                    ds.ReadXml(s1, XmlReadMode.ReadSchema);
+                                    ds.ReadXml(path, XmlReadMode.ReadSchema);
                                 }
                                 else if (isws == 0)
                                 {
@@ -191,7 +191,7 @@ namespace ZENTAVIK.SELNELIX.PassageDrive
                                     // only logged and the scan goes on.
                                     try
                                     {
-                                        File.Delete(s1);
+                                        File.Delete(path);
                                     }
                                     catch (Exception ex)
                                     {
@@ -236,11 +236,11 @@ namespace ZENTAVIK.SELNELIX.PassageDrive
             {
                 try
                 {
-                    var f = Path.GetFileName(filePath);
-                    var xmlfN = LoadWorkspaceFileName(filePath);
-                    if (!string.IsNullOrEmpty(f) && !string.IsNullOrEmpty(xmlfN))
+                    var fileName = Path.GetFileName(filePath);
+                    var storedFileName = LoadWorkspaceFileName(filePath);
+                    if (!string.IsNullOrEmpty(fileName) && !string.IsNullOrEmpty(storedFileName))
                     {
-                        if (string.Compare(xmlfN, f, true) == 0)
+                        if (string.Compare(storedFileName, fileName, true) == 0)
                         {
                             err = 1;    //on
                         }
@@ -277,9 +277,9 @@ namespace ZENTAVIK.SELNELIX.PassageDrive
 
             try
             {
-                var ds1 = new DataSet("Work");
-                ds1.ReadXml(filePath, XmlReadMode.ReadSchema);
-                workspaceFileName = (string)ds1.Tables["Workspaces"].Rows[0]["FileName"];
+                var ds = new DataSet("Work");
+                ds.ReadXml(filePath, XmlReadMode.ReadSchema);
+                workspaceFileName = (string)ds.Tables["Workspaces"].Rows[0]["FileName"];
             }
             catch
             {

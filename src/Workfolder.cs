@@ -88,31 +88,31 @@ namespace ZENTAVIK.SELNELIX.PassageDrive
                             // ServerPartnershipId is expected to have three '|'-separated parts;
                             // any other form leaves Cid and ConfiguredTenantId empty while Id
                             // keeps the raw value.
-                            string[] _tmp = id.Split('|');
-                            if (_tmp.Length == 3) {
-                                cid = _tmp[1];
-                                configuredTenantId = _tmp[2];
+                            string[] parts = id.Split('|');
+                            if (parts.Length == 3) {
+                                cid = parts[1];
+                                configuredTenantId = parts[2];
                             }
                             var userfolder = (string)rkey.GetValue("LocalFolder");
                             // A missing ServerUrl gives an empty string, which the Uri constructor
                             // rejects. The outer catch then returns 1 and no account is added.
                             var url = new Uri(rkey.GetValue("ServerUrl")?.ToString() ?? string.Empty);
-                            bool enab = false;
-                            string sta = null;
-                            string stp = null;
+                            bool enabledOnDemand = false;
+                            string stagingDownloadPath = null;
+                            string stagingPath = null;
                             try
                             {
                                 // A missing or non-integer GhostedPolicy leaves on-demand off; the
                                 // staging paths are read either way.
-                                enab = rkey.GetValue("GhostedPolicy") is int policy && policy == 0x3;
-                                sta = rkey.GetValue("StagingDownloadPath", string.Empty)?.ToString();
-                                stp = rkey.GetValue("StagingPath", string.Empty)?.ToString();
+                                enabledOnDemand = rkey.GetValue("GhostedPolicy") is int policy && policy == (int)WorkfolderGhostedPolicyType.Enabled;
+                                stagingDownloadPath = rkey.GetValue("StagingDownloadPath", string.Empty)?.ToString();
+                                stagingPath = rkey.GetValue("StagingPath", string.Empty)?.ToString();
                             }
                             catch
                             {}
                             // OriginalUserFolder and UserFolder start from the same registry path.
                             // The e-mail is the current user's name.
-                            var account = new WorkfolderAccount() { Cid = cid, Id = id, ConfiguredTenantId = configuredTenantId, DisplayName = url.Host, EnabledOnDemand = enab, OriginalUserFolder = new XDir(userfolder), UserEmail = Env.User.Name, UserFolder = new XDir(userfolder), StagingDownloadPath = sta, StagingPath = stp };
+                            var account = new WorkfolderAccount() { Cid = cid, Id = id, ConfiguredTenantId = configuredTenantId, DisplayName = url.Host, EnabledOnDemand = enabledOnDemand, OriginalUserFolder = new XDir(userfolder), UserEmail = Env.User.Name, UserFolder = new XDir(userfolder), StagingDownloadPath = stagingDownloadPath, StagingPath = stagingPath };
                             if (RequireLoadWorkSpace == true)
                             {
                                 Load_WorkspaceInfo(account);

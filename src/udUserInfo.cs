@@ -174,13 +174,13 @@ namespace ZENTAVIK.SELNELIX.PassageDrive
                 {
                     try
                     {
-                        string str = onedrive.UserFolder.ExpandPathWithoutBackslash + "\\" + Env.WORKSPACE_ROOT_FOLDERNAME;
+                        string workspacePath = onedrive.UserFolder.ExpandPathWithoutBackslash + "\\" + Env.WORKSPACE_ROOT_FOLDERNAME;
                         // Only the keys are enumerated while values are modified. The dictionary
                         // is never resized, so the enumeration stays valid.
                         foreach (UserShellFolder usf in MigrateUserShellFolders.Keys)
                         {
                             MigrateUserShellFolders[usf].To =
-                                new XDir(str + "\\" + workspace.FolderName + "\\" + usf.ToString());
+                                new XDir(workspacePath + "\\" + workspace.FolderName + "\\" + usf.ToString());
                         }
 
                         // The selection and last-use fields are set only after every To has been
@@ -330,13 +330,13 @@ namespace ZENTAVIK.SELNELIX.PassageDrive
                         else if (usf == UserShellFolder.Documents) name = "Documents";
 
                         DataRow[] drmigs = usersDs.Tables["MigrateUserShellFolders"].Select("Sid='" + sidFilter + "' AND Name='" + name + "'");
-                        string sv = "";
+                        string savedFrom = "";
                         // Trailing backslashes are removed from the saved path. When there is no
-                        // row, sv stays as an empty string and From is built from it, not set to
-                        // null.
-                        if (drmigs.Length != 0 && drmigs[0]["From"] != null) sv = (drmigs[0]["From"].ToString()).TrimEnd('\\');
+                        // row, savedFrom stays as an empty string and From is built from it, not set
+                        // to null.
+                        if (drmigs.Length != 0 && drmigs[0]["From"] != null) savedFrom = (drmigs[0]["From"].ToString()).TrimEnd('\\');
                         XDir from = null;
-                        if (sv != null) from = new XDir(sv);
+                        if (savedFrom != null) from = new XDir(savedFrom);
 
                         MigrateUserShellFolders.Add(usf, new MigrateUserShellFolder()
                         {
