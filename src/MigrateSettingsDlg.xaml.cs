@@ -416,15 +416,15 @@ namespace ZENTAVIK.SELNELIX.PassageDrive {
 
                     ChoiceOverWrite choiceoverwrite0 = new ChoiceOverWrite(this.JP_IValue_OverWrite0, 0);
                     this.List_OverWrite.Add(choiceoverwrite0);
-                    ChoiceOverWrite choiceoverwrit1 = new ChoiceOverWrite(this.JP_IValue_OverWrite1, 1);
-                    this.List_OverWrite.Add(choiceoverwrit1);
-                    ChoiceOverWrite choiceoverwrit2 = new ChoiceOverWrite(this.JP_IValue_OverWrite2, 2);
-                    this.List_OverWrite.Add(choiceoverwrit2);
+                    ChoiceOverWrite choiceoverwrite1 = new ChoiceOverWrite(this.JP_IValue_OverWrite1, 1);
+                    this.List_OverWrite.Add(choiceoverwrite1);
+                    ChoiceOverWrite choiceoverwrite2 = new ChoiceOverWrite(this.JP_IValue_OverWrite2, 2);
+                    this.List_OverWrite.Add(choiceoverwrite2);
 
-                    ChoiceCompletion choicecompulation0 = new ChoiceCompletion(this.JP_IValue_Completion0, 0);
-                    this.List_Completion.Add(choicecompulation0);
-                    ChoiceCompletion choicecompulation1 = new ChoiceCompletion(this.JP_IValue_Completion1, 1);
-                    this.List_Completion.Add(choicecompulation1);
+                    ChoiceCompletion choicecompletion0 = new ChoiceCompletion(this.JP_IValue_Completion0, 0);
+                    this.List_Completion.Add(choicecompletion0);
+                    ChoiceCompletion choicecompletion1 = new ChoiceCompletion(this.JP_IValue_Completion1, 1);
+                    this.List_Completion.Add(choicecompletion1);
                 }
                 else
                 {
@@ -436,15 +436,15 @@ namespace ZENTAVIK.SELNELIX.PassageDrive {
 
                     ChoiceOverWrite choiceoverwrite0 = new ChoiceOverWrite(this.ENG_IValue_OverWrite0, 0);
                     this.List_OverWrite.Add(choiceoverwrite0);
-                    ChoiceOverWrite choiceoverwrit1 = new ChoiceOverWrite(this.ENG_IValue_OverWrite1, 1);
-                    this.List_OverWrite.Add(choiceoverwrit1);
-                    ChoiceOverWrite choiceoverwrit2 = new ChoiceOverWrite(this.ENG_IValue_OverWrite2, 2);
-                    this.List_OverWrite.Add(choiceoverwrit2);
+                    ChoiceOverWrite choiceoverwrite1 = new ChoiceOverWrite(this.ENG_IValue_OverWrite1, 1);
+                    this.List_OverWrite.Add(choiceoverwrite1);
+                    ChoiceOverWrite choiceoverwrite2 = new ChoiceOverWrite(this.ENG_IValue_OverWrite2, 2);
+                    this.List_OverWrite.Add(choiceoverwrite2);
 
-                    ChoiceCompletion choicecompulation0 = new ChoiceCompletion(this.ENG_IValue_Completion0, 0);
-                    this.List_Completion.Add(choicecompulation0);
-                    ChoiceCompletion choicecompulation1 = new ChoiceCompletion(this.ENG_IValue_Completion1, 1);
-                    this.List_Completion.Add(choicecompulation1);
+                    ChoiceCompletion choicecompletion0 = new ChoiceCompletion(this.ENG_IValue_Completion0, 0);
+                    this.List_Completion.Add(choicecompletion0);
+                    ChoiceCompletion choicecompletion1 = new ChoiceCompletion(this.ENG_IValue_Completion1, 1);
+                    this.List_Completion.Add(choicecompletion1);
                 }
             }
             catch (Exception ex) { Log.Write(LogLevels.DeepDebug, ex.ToString()); }

@@ -658,7 +658,7 @@ namespace ZENTAVIK.SELNELIX.PassageDrive
                             {
                                 try
                                 {
-                                    ConditionWindowsRelease = (double)Convert.ToDouble( item.Value.Trim());
+                                    ConditionWindowsRelease = Convert.ToDouble( item.Value.Trim());
                                 }
                                 catch( Exception e)
                                 {

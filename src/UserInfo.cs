@@ -383,7 +383,7 @@ namespace ZENTAVIK.SELNELIX.PassageDrive
                             Win32API.FileAttributes attr = Win32API.GetFileAttributes(path);
                             // The read-only flag set by CreateOnetimeEnv must be cleared before
                             // the folder can be deleted.
-                            attr &= (Win32API.FileAttributes)~(int)Win32API.FileAttributes.ReadOnly;
+                            attr &= ~Win32API.FileAttributes.ReadOnly;
                             Win32API.SetFileAttributes(path, attr);
                             // Up to three recursive delete attempts, stopping as soon as the
                             // folder is gone; errors in these attempts are ignored.

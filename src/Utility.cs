@@ -299,8 +299,8 @@ namespace ZENTAVIK.SELNELIX.PassageDrive
                 {
                     // Quotes are added because the install folder may contain spaces; without
                     // them, running the StubPath command line would split the path.
-                    string str = "\"" + Env.InstallDir.ExpandPathWithoutBackslash + @"\psgdinit.exe" + "\"";
-                    rsub.SetValue("StubPath", str);
+                    string stubPath = "\"" + Env.InstallDir.ExpandPathWithoutBackslash + @"\psgdinit.exe" + "\"";
+                    rsub.SetValue("StubPath", stubPath);
                     // A null name writes the key's default value, which Active Setup shows as the
                     // component name.
                     rsub.SetValue(null, Env.ProductShortName);
@@ -711,29 +711,29 @@ namespace ZENTAVIK.SELNELIX.PassageDrive
                                     {
                                         try
                                         {
-                                            string _buffer2 = "";
+                                            string line = "";
 
                                             while (true)
                                             {
-                                                _buffer2 = srMemFile.ReadLine().Trim('\0', '\r', '\n', '\t');
-                                                if (_buffer2.Length > 0)
+                                                line = srMemFile.ReadLine().Trim('\0', '\r', '\n', '\t');
+                                                if (line.Length > 0)
                                                 {
                                                     // Before the wanted section is found, every
                                                     // non-empty line is copied as it is.
                                                     if (keyAppNameExists == false && keyAppNameWritten == false)
                                                     {
-                                                        if (System.Text.RegularExpressions.Regex.Match(_buffer2, "^\\[" + ".+" + "\\]").Success == true)
+                                                        if (System.Text.RegularExpressions.Regex.Match(line, "^\\[" + ".+" + "\\]").Success == true)
                                                         {
                                                             // セクション名ならば
-                                                            if (string.Compare(_buffer2, "[" + lpAppName + "]", true) == 0)
+                                                            if (string.Compare(line, "[" + lpAppName + "]", true) == 0)
                                                             {
                                                                 keyAppNameExists = true;
                                                             }
-                                                            _buffer.AppendLine(_buffer2);
+                                                            _buffer.AppendLine(line);
                                                         }
                                                         else
                                                         {
-                                                            _buffer.AppendLine(_buffer2);
+                                                            _buffer.AppendLine(line);
                                                         }
                                                     }
                                                     else if (keyAppNameExists == true && keyAppNameWritten == false)
@@ -741,16 +741,16 @@ namespace ZENTAVIK.SELNELIX.PassageDrive
                                                         // When the next section header is reached and the
                                                         // key has not been written, the key is put at the
                                                         // end of the wanted section, before that header.
-                                                        if (System.Text.RegularExpressions.Regex.Match(_buffer2, "^\\[" + ".+" + "\\]").Success == true)
+                                                        if (System.Text.RegularExpressions.Regex.Match(line, "^\\[" + ".+" + "\\]").Success == true)
                                                         {
                                                             // キー名は存在するが、キー値が存在しない
                                                             _buffer.AppendLine(appendAppNameValue);
-                                                            _buffer.AppendLine(_buffer2);
+                                                            _buffer.AppendLine(line);
                                                             keyAppNameWritten = true;
                                                         }
                                                         else
                                                         {
-                                                            string[] _buf = _buffer2.Split(new char[] { '=' }, 2);
+                                                            string[] _buf = line.Split(new char[] { '=' }, 2);
                                                             if (_buf.Length == 2)
                                                             {
                                                                 _buf[0] = _buf[0].Trim('\0', '\r', '\n', '\t', ' ');
@@ -769,18 +769,18 @@ namespace ZENTAVIK.SELNELIX.PassageDrive
                                                                 }
                                                                 else
                                                                 {
-                                                                    _buffer.AppendLine(_buffer2);
+                                                                    _buffer.AppendLine(line);
                                                                 }
                                                             }
                                                             else
                                                             {
-                                                                _buffer.AppendLine(_buffer2);
+                                                                _buffer.AppendLine(line);
                                                             }
                                                         }
                                                     }
                                                     else if (keyAppNameExists == true && keyAppNameWritten == true)
                                                     {
-                                                        _buffer.AppendLine(_buffer2);
+                                                        _buffer.AppendLine(line);
                                                     }
                                                     else
                                                     {
@@ -838,11 +838,11 @@ namespace ZENTAVIK.SELNELIX.PassageDrive
                     // The size is exact: 3 BOM bytes plus the UTF-8 bytes of the text without its
                     // trailing line endings. FileMode.Create truncates the file to that size, so
                     // no old bytes or zero padding remain.
-                    int str_length = 3 + Encoding.UTF8.GetByteCount(_buffer.ToString().TrimEnd('\0', '\r', '\n', '\t'));
+                    int fileLength = 3 + Encoding.UTF8.GetByteCount(_buffer.ToString().TrimEnd('\0', '\r', '\n', '\t'));
 
                     // Mono checks the capacity against the old file before truncating it.
                     File.Delete(lpFileName);
-                    var memFile = MemoryMappedFile.CreateFromFile(lpFileName, FileMode.Create, null, str_length);
+                    var memFile = MemoryMappedFile.CreateFromFile(lpFileName, FileMode.Create, null, fileLength);
                     try
                     {
                         // ビューを作ってストリームリーダーを初期化する
@@ -887,28 +887,28 @@ namespace ZENTAVIK.SELNELIX.PassageDrive
         public static string FormatDataUnit(ulong bytesize)
         {
             Log.Write(LogLevels.DeepDebug, LogTypes.Enter, 0, "");
-            string[] SizeArray = new string[] { "B", "KB", "MB", "GB", "TB", "PB", "EB" };
-            int SizeOf = 0;
-            double bytecntm10 = (double)bytesize;
+            string[] units = new string[] { "B", "KB", "MB", "GB", "TB", "PB", "EB" };
+            int unitIndex = 0;
+            double size = bytesize;
 
-            if (bytecntm10 <= 999)
+            if (size <= 999)
             {
-                bytecntm10 /= 1024.0;
-                SizeOf = 1;
+                size /= 1024.0;
+                unitIndex = 1;
             }
             // Using 1000 rather than 1024 as the limit keeps at most three digits before the
             // point, so 1000 bytes shows as "0.97KB". For example, 1536000 divided twice by 1024
             // gives "1.46MB".
-            while (bytecntm10 >= 1000)
+            while (size >= 1000)
             {
-                bytecntm10 /= 1024.0;
-                SizeOf++;
+                size /= 1024.0;
+                unitIndex++;
             }
-            bytecntm10 *= 100;
-            bytecntm10 = Math.Truncate(bytecntm10);
-            bytecntm10 /= 100;
+            size *= 100;
+            size = Math.Truncate(size);
+            size /= 100;
             Log.Write(LogLevels.DeepDebug, LogTypes.Exit, 0, "");
-            return string.Format("{0}{1}", bytecntm10, SizeArray[SizeOf]);
+            return string.Format("{0}{1}", size, units[unitIndex]);
         }
         #endregion
     }

@@ -196,9 +196,9 @@ namespace ZENTAVIK.SELNELIX.PassageDrive
         {
             int iRetCode = 0;
 
-            IntPtr lpFindFileData = new IntPtr(-1);
+            IntPtr INVALID_HANDLE_VALUE = new IntPtr(-1);
             Win32API.WIN32_FIND_DATAW ffdata;
-            IntPtr hFind = lpFindFileData;
+            IntPtr hFind = INVALID_HANDLE_VALUE;
 
             try
             {
@@ -208,7 +208,7 @@ namespace ZENTAVIK.SELNELIX.PassageDrive
                 // also the initial handle value, so the finally block closes only a handle that
                 // was really opened.
                 hFind = Win32API.FindFirstFileW(srcDir + "*", out ffdata);
-                if (hFind != lpFindFileData)
+                if (hFind != INVALID_HANDLE_VALUE)
                 {
                     bool bErr = false;
 
@@ -501,7 +501,7 @@ namespace ZENTAVIK.SELNELIX.PassageDrive
             }
             finally
             {
-                if (hFind != lpFindFileData)
+                if (hFind != INVALID_HANDLE_VALUE)
                     Win32API.FindClose(hFind);
             }
 
@@ -598,15 +598,15 @@ namespace ZENTAVIK.SELNELIX.PassageDrive
         {
             int iRetCode = 0;
 
-            IntPtr lpFindFileData = new IntPtr(-1);
+            IntPtr INVALID_HANDLE_VALUE = new IntPtr(-1);
             Win32API.WIN32_FIND_DATAW ffdata;
-            IntPtr hFind = lpFindFileData;
+            IntPtr hFind = INVALID_HANDLE_VALUE;
 
             try
             {
                 dir = dir + (dir.EndsWith("\\") ? "" : "\\");
                 hFind = Win32API.FindFirstFileW(dir + "*", out ffdata);
-                if (hFind != lpFindFileData)
+                if (hFind != INVALID_HANDLE_VALUE)
                 {
                     bool bErr = false;
 
@@ -679,7 +679,7 @@ namespace ZENTAVIK.SELNELIX.PassageDrive
             }
             finally
             {
-                if (hFind != lpFindFileData)
+                if (hFind != INVALID_HANDLE_VALUE)
                     Win32API.FindClose(hFind);
             }
 
@@ -808,15 +808,15 @@ namespace ZENTAVIK.SELNELIX.PassageDrive
         {
             int iRetCode = 0;
 
-            IntPtr lpFindFileData = new IntPtr(-1);
+            IntPtr INVALID_HANDLE_VALUE = new IntPtr(-1);
             Win32API.WIN32_FIND_DATAW ffdata;
-            IntPtr hFind = lpFindFileData;
+            IntPtr hFind = INVALID_HANDLE_VALUE;
 
             try
             {
                 dir = dir + (dir.EndsWith("\\") ? "" : "\\");
                 hFind = Win32API.FindFirstFileW(dir + "*", out ffdata);
-                if (hFind != lpFindFileData)
+                if (hFind != INVALID_HANDLE_VALUE)
                 {
                     do
                     {
@@ -860,7 +860,7 @@ namespace ZENTAVIK.SELNELIX.PassageDrive
             }
             finally
             {
-                if (hFind != lpFindFileData)
+                if (hFind != INVALID_HANDLE_VALUE)
                     Win32API.FindClose(hFind);
             }
 
@@ -927,15 +927,15 @@ namespace ZENTAVIK.SELNELIX.PassageDrive
         {
             int iRetCode = 0;
 
-            IntPtr lpFindFileData = new IntPtr(-1);
+            IntPtr INVALID_HANDLE_VALUE = new IntPtr(-1);
             Win32API.WIN32_FIND_DATAW ffdata;
-            IntPtr hFind = lpFindFileData;
+            IntPtr hFind = INVALID_HANDLE_VALUE;
 
             try
             {
                 dir = dir + (dir.EndsWith("\\") ? "" : "\\");
                 hFind = Win32API.FindFirstFileW(dir + "*", out ffdata);
-                if (hFind != lpFindFileData)
+                if (hFind != INVALID_HANDLE_VALUE)
                 {
                     bool bErr = false;
 
@@ -1016,7 +1016,7 @@ namespace ZENTAVIK.SELNELIX.PassageDrive
             }
             finally
             {
-                if (hFind != lpFindFileData)
+                if (hFind != INVALID_HANDLE_VALUE)
                     Win32API.FindClose(hFind);
             }
 
@@ -1055,15 +1055,15 @@ namespace ZENTAVIK.SELNELIX.PassageDrive
 
         private void ClearMigrateFlag(string dir)
         {
-            IntPtr lpFindFileData = new IntPtr(-1);
+            IntPtr INVALID_HANDLE_VALUE = new IntPtr(-1);
             Win32API.WIN32_FIND_DATAW ffdata;
-            IntPtr hFind = lpFindFileData;
+            IntPtr hFind = INVALID_HANDLE_VALUE;
 
             try
             {
                 dir = dir + (dir.EndsWith("\\") ? "" : "\\");
                 hFind = Win32API.FindFirstFileW(dir + "*", out ffdata);
-                if (hFind != lpFindFileData)
+                if (hFind != INVALID_HANDLE_VALUE)
                 {
                     do
                     {
@@ -1103,7 +1103,7 @@ namespace ZENTAVIK.SELNELIX.PassageDrive
             }
             finally
             {
-                if (hFind != lpFindFileData)
+                if (hFind != INVALID_HANDLE_VALUE)
                     Win32API.FindClose(hFind);
             }
         }

@@ -37,7 +37,7 @@ namespace ZENTAVIK.SELNELIX.PassageDrive
         private static bool? GetBool(string paramName)
         {
             bool? result = null;
-            string param = null ;
+            string iniFile = null ;
 
             // The system account has no per-user settings file, so every getter returns null and
             // every setter does nothing for it.
@@ -45,11 +45,11 @@ namespace ZENTAVIK.SELNELIX.PassageDrive
             {
                 try
                 {
-                    param = Env.CurrentUserDataDir.ExpandPathWithoutBackslash + "\\usersettings.ini" ;
+                    iniFile = Env.CurrentUserDataDir.ExpandPathWithoutBackslash + "\\usersettings.ini" ;
 
                     StringBuilder buff = new StringBuilder(1024) ;
                     // Values longer than the 1024-character buffer come back truncated.
-                    Utility.GetPrivateProfileString("Settings", paramName, "", buff, (uint)buff.Capacity, param) ;
+                    Utility.GetPrivateProfileString("Settings", paramName, "", buff, (uint)buff.Capacity, iniFile) ;
                     if (buff.ToString().Trim().Length > 0)
                     {
                         //0, 1 (backward compatibility), False, Trueのみ許可
@@ -76,18 +76,18 @@ namespace ZENTAVIK.SELNELIX.PassageDrive
 
         private static void SetBool(string paramName, bool? paramValue)
         {
-            string param = null ;
+            string iniFile = null ;
 
             if (!Env.User.IsSystem)
             {
                 try
                 {
-                    param = Env.CurrentUserDataDir.ExpandPathWithoutBackslash + "\\usersettings.ini" ;
+                    iniFile = Env.CurrentUserDataDir.ExpandPathWithoutBackslash + "\\usersettings.ini" ;
                     string val = "" ;
                     // bool.ToString writes "True" or "False"; null writes an empty value, which
                     // reads back as null.
                     if (paramValue != null) val = paramValue.ToString() ;
-                    Utility.WritePrivateProfileString("Settings", paramName, val, param) ;
+                    Utility.WritePrivateProfileString("Settings", paramName, val, iniFile) ;
                 }
                 catch (Exception ex)
                 {
@@ -99,16 +99,16 @@ namespace ZENTAVIK.SELNELIX.PassageDrive
         private static string GetString(string paramName)
         {
             string result = null;
-            string param = null ;
+            string iniFile = null ;
 
             if (!Env.User.IsSystem)
             {
                 try
                 {
-                    param = Env.CurrentUserDataDir.ExpandPathWithoutBackslash + "\\usersettings.ini" ;
+                    iniFile = Env.CurrentUserDataDir.ExpandPathWithoutBackslash + "\\usersettings.ini" ;
 
                     StringBuilder buff = new StringBuilder(1024) ;
-                    Utility.GetPrivateProfileString("Settings", paramName, "", buff, (uint)buff.Capacity, param) ;
+                    Utility.GetPrivateProfileString("Settings", paramName, "", buff, (uint)buff.Capacity, iniFile) ;
                     if (buff.ToString().Trim().Length > 0)
                     {
                         // Blank values count as not set, but a non-blank value is returned
@@ -127,15 +127,15 @@ namespace ZENTAVIK.SELNELIX.PassageDrive
 
         private static void SetString(string paramName, string paramValue)
         {
-            string param = null;
+            string iniFile = null;
 
             if (!Env.User.IsSystem)
             {
                 try
                 {
-                    param = Env.CurrentUserDataDir.ExpandPathWithoutBackslash + "\\usersettings.ini";
+                    iniFile = Env.CurrentUserDataDir.ExpandPathWithoutBackslash + "\\usersettings.ini";
 
-                    Utility.WritePrivateProfileString("Settings", paramName, paramValue, param);
+                    Utility.WritePrivateProfileString("Settings", paramName, paramValue, iniFile);
                 }
                 catch (Exception ex)
                 {
@@ -147,16 +147,16 @@ namespace ZENTAVIK.SELNELIX.PassageDrive
         private static string GetUserId()
         {
             string result = null;
-            string param = null;
+            string iniFile = null;
 
             if (!Env.User.IsSystem)
             {
                 try
                 {
-                    param = Env.CurrentUserDataDir.ExpandPathWithoutBackslash + "\\usersettings.ini" ;
+                    iniFile = Env.CurrentUserDataDir.ExpandPathWithoutBackslash + "\\usersettings.ini" ;
 
                     StringBuilder buff = new StringBuilder(1024) ;
-                    Utility.GetPrivateProfileString("Settings", "UserId", "", buff, (uint)buff.Capacity, param) ;
+                    Utility.GetPrivateProfileString("Settings", "UserId", "", buff, (uint)buff.Capacity, iniFile) ;
                     if (buff.ToString().Trim().Length > 0)
                     {
                         result = buff.ToString() ;
@@ -186,16 +186,16 @@ namespace ZENTAVIK.SELNELIX.PassageDrive
         private static int SetUserId(string userId)
         {
             int result = 0 ;
-            string param = null ;
+            string iniFile = null ;
 
             if (!Env.User.IsSystem)
             {
                 try
                 {
-                    param = Env.CurrentUserDataDir.ExpandPathWithoutBackslash + "\\usersettings.ini" ;
+                    iniFile = Env.CurrentUserDataDir.ExpandPathWithoutBackslash + "\\usersettings.ini" ;
                     // The write call returns false on a file error, reported as 2; an exception is
                     // reported as 1.
-                    if (Utility.WritePrivateProfileString("Settings", "UserId", userId, param) == false)
+                    if (Utility.WritePrivateProfileString("Settings", "UserId", userId, iniFile) == false)
                     {
                         result = 2 ;    // File Error.
                     }
@@ -213,20 +213,20 @@ namespace ZENTAVIK.SELNELIX.PassageDrive
         private static (int,int)? GetTuple2(string paramName)
         {
             (int, int)? result = null;
-            string param = GetString(paramName);
-            if (param != null)
+            string value = GetString(paramName);
+            if (value != null)
             {
                 try
                 {
                     // Accepts "(w,h)" or a bare "w,h"; for "(800, 600)" the split gives "800" and
                     // " 600", and Convert.ToInt32 accepts the leading space.
-                    param = param.TrimStart('(').TrimEnd(')');
-                    string[] paramAry = param.Split(',');
-                    if (paramAry != null && paramAry.Length == 2) 
+                    value = value.TrimStart('(').TrimEnd(')');
+                    string[] parts = value.Split(',');
+                    if (parts != null && parts.Length == 2) 
                     {
                         // Non-numeric parts throw into the catch, leaving the result null.
-                        int x = Convert.ToInt32(paramAry[0]);
-                        int y = Convert.ToInt32(paramAry[1]);
+                        int x = Convert.ToInt32(parts[0]);
+                        int y = Convert.ToInt32(parts[1]);
                         result = (x, y);
                     }
                 }
@@ -245,8 +245,8 @@ namespace ZENTAVIK.SELNELIX.PassageDrive
             if (paramValue.HasValue) 
             {
                 // For (800,600) this stores "(800,600)", the form GetTuple2 parses.
-                string param = "(" + paramValue?.Item1 + "," + paramValue?.Item2 + ")";
-                SetString(paramName, param);
+                string value = "(" + paramValue?.Item1 + "," + paramValue?.Item2 + ")";
+                SetString(paramName, value);
             }
         }
     }
