@@ -477,7 +477,7 @@ namespace ZENTAVIK.SELNELIX.PassageDrive
                 , string.Format("WorkspaceLocationType={0}, OriginalUserFolder={1}", Env.WorkspaceLocation, this.OriginalUserFolder?.PathWithoutBackslash)
                 , "DeleteUserFolder");
             int ret = 0;
-            if (Env.WorkspaceLocation == default(WorkspaceLocationType))
+            if (Env.WorkspaceLocation == WorkspaceLocationType.NotSpecific)
             {
                 return ret;
             }

@@ -217,11 +217,11 @@ namespace ZENTAVIK.SELNELIX.PassageDrive
         /// <summary>
         /// Kept in a field because the getter depends on Env.IsUsingEphemeralDrive at read time.
         /// </summary>
-        static int _initExplorerAccessRestriction = (int)0;
+        static int _initExplorerAccessRestriction = 0;
         public static int InitExplorerAccessRestriction
         {
             // When no ephemeral drive is in use, the result is always 0, whatever the file says.
-            get { return ( (!Env.IsUsingEphemeralDrive) ? (int)0 : _initExplorerAccessRestriction);}
+            get { return ( (!Env.IsUsingEphemeralDrive) ? 0 : _initExplorerAccessRestriction);}
         }
         public static int InitOnetimeWorkspaceNotAvailable
         {
@@ -333,7 +333,7 @@ namespace ZENTAVIK.SELNELIX.PassageDrive
                 InitWorkspaceMaxCreate = 50;
                 InitFont = null;
                 InitUserdataNotMigrated = 2;
-                _initExplorerAccessRestriction = (int)0;
+                _initExplorerAccessRestriction = 0;
                 InitOnetimeWorkspaceNotAvailable = 0;
 
                 // [Plate]
